@@ -56,7 +56,7 @@ namespace CyreZo
 		}
 		#region dll imports
 		[DllImport("DeviceEventWin32.dll",CharSet=CharSet.Auto,SetLastError=true)]
-		private static extern void getDeviceName([MarshalAs(UnmanagedType.AnsiBStr)] ref string deviceName,ref int inserted);
+		private static extern void getDeviceName(ref IntPtr deviceName,ref int inserted);
 
 		[DllImport("DeviceEventWin32.dll",CharSet=CharSet.Auto,SetLastError=true)]
 		private static extern void RegisterWindow();
@@ -106,7 +106,11 @@ namespace CyreZo
 					strDeviceName="";
 					inserted = -1;
 					unsupported = true;
-					getDeviceName(ref strDeviceName,ref inserted);
+					IntPtr ptrDeviceName = IntPtr.Zero;
+					getDeviceName(ref ptrDeviceName,ref inserted);
+					if(ptrDeviceName != IntPtr.Zero)
+						strDeviceName = Marshal.PtrToStringAnsi(ptrDeviceName);
+					Marshal.FreeBSTR(ptrDeviceName);
 					if(inserted != -1&& strDeviceName != "")
 					{
 
