@@ -114,6 +114,7 @@ namespace CyreZo
 				new ActivityOccurredDelegate(onInternalRemoveDeviceCompleted);
 
 			sysMonitor = SystemMonitor.Instance;
+			sysMonitor.hooktoWatcherEvents();
 
 			sysMonitor.DeviceAdded +=
 				new ActivityOccurredDelegate(onInternalAddDeviceStarted);
@@ -1565,7 +1566,7 @@ namespace CyreZo
 				sysMonitor.DeviceRemoved -=
 					new ActivityOccurredDelegate(onInternalRemoveDeviceStarted);
 				sysMonitor.PowerStateChanged -=
-					new PowerStateChangedDelegate(onPowerStateChanged);
+					new PowerStateChangedDelegate(onInternalPowerStateChanged);
 
 				devManager.AddDeviceCompleted -= 
 					new ActivityOccurredDelegate(onInternalAddDeviceCompleted);
@@ -1605,7 +1606,7 @@ namespace CyreZo
 				sysMonitor.DeviceRemoved -=
 					new ActivityOccurredDelegate(onInternalRemoveDeviceStarted);
 				sysMonitor.PowerStateChanged -=
-					new PowerStateChangedDelegate(onPowerStateChanged);
+					new PowerStateChangedDelegate(onInternalPowerStateChanged);
 
 				devManager.AddDeviceCompleted -= 
 					new ActivityOccurredDelegate(onInternalAddDeviceCompleted);

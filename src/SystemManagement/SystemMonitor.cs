@@ -76,6 +76,12 @@ namespace CyreZo
                 //register a handler for Stopped event!
                 watcher.Stopped += new StoppedEventHandler(Stopped);
 
+                //create query for power state (suspend / resume) notification
+                watcherPowerManagement = new ManagementEventWatcher();
+                watcherPowerManagement.Query = new EventQuery("SELECT * FROM Win32_PowerManagementEvent");
+                watcherPowerManagement.Scope = new ManagementScope("\\\\localhost\\root\\CIMV2");
+                watcherPowerManagement.Start();
+
 
                 //Start the EventWatcher
                 watcher.Start();
@@ -182,6 +188,9 @@ namespace CyreZo
                 watcher.EventArrived -= new EventArrivedEventHandler(EventArrived);
                 watcher.EventArrived += new EventArrivedEventHandler(EventArrived);
 
+                watcherPowerManagement.EventArrived -= new EventArrivedEventHandler(PowerManagement_EventArrived);
+                watcherPowerManagement.EventArrived += new EventArrivedEventHandler(PowerManagement_EventArrived);
+
             }
             catch (Exception eGen)
             {
@@ -278,6 +287,7 @@ namespace CyreZo
         ManagementEventWatcher watcherAdapterArrival;
         ManagementEventWatcher watcherAdapterDeparture;
         ManagementEventWatcher watcherConfigurationChange;
+        ManagementEventWatcher watcherPowerManagement;
 
 
         public void AdapterArrived_EventArrived(object sender, EventArrivedEventArgs args)
@@ -288,6 +298,23 @@ namespace CyreZo
         public void AdapterRemoved_EventArrived(object sender, EventArrivedEventArgs args)
         {
 
+        }
+
+        /// <summary>
+        /// Power management event handling method: the code is the event's EventType
+        /// (4 when a suspend starts)
+        /// </summary>
+        public void PowerManagement_EventArrived(object sender, EventArrivedEventArgs args)
+        {
+            bool cancel = false;
+            try
+            {
+                onPowerStateChanged(Convert.ToInt32(args.NewEvent["EventType"]), "Power state changed", ref cancel);
+            }
+            catch (Exception ePower)
+            {
+                logger.Log(ePower, false);
+            }
         }
 
         public void Stopped(object sender, StoppedEventArgs args)

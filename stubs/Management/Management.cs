@@ -124,7 +124,8 @@ namespace System.Management
 				return instances;
 			XmlDocument document = new XmlDocument();
 			document.XmlResolver = null;
-			document.Load(path);
+			using(FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+				document.Load(stream);
 			foreach(XmlNode node in document.DocumentElement.ChildNodes)
 				if(node is XmlElement && node.Name == wmiClass)
 					instances.Add(new ManagementObject((XmlElement)node));

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -22,7 +21,7 @@ namespace CyreZo.Tests
 		public const string SierraCard = "<Win32_POTSModem Name=\"Sierra Wireless AirCard 3G Modem\" Description=\"Sierra Wireless AirCard 3G Modem\" DeviceType=\"PCMCIA Modem\"/>";
 		public const string UnlistedCard = "<Win32_POTSModem Name=\"Acme HSPA Modem\" Description=\"Acme HSPA Modem\" DeviceType=\"PCMCIA Modem\"/>";
 
-		public static readonly string Folder = Path.Combine(Path.GetTempPath(), "cyrezo-tests-" + Process.GetCurrentProcess().Id);
+		public static readonly string Folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "machine");
 		public static readonly string WmiData = Path.Combine(Folder, "wmi.xml");
 		public static readonly string DeviceEvents = Path.Combine(Folder, "device-events.txt");
 		public static readonly string Log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CyreZo.log");
@@ -30,6 +29,8 @@ namespace CyreZo.Tests
 
 		static Machine()
 		{
+			if(Directory.Exists(Folder))
+				Directory.Delete(Folder, true);
 			Directory.CreateDirectory(Folder);
 			File.WriteAllText(WmiData, "<WMI/>");
 			File.WriteAllText(DeviceEvents, "");
@@ -56,6 +57,7 @@ namespace CyreZo.Tests
 		public static PluginsManager Start(string devices, params string[] missingPlugins)
 		{
 			SetDevices(devices);
+			File.WriteAllText(DeviceEvents, "");
 			PluginsManager manager = PluginsManager.Instance;
 			manager.UnloadPlugins();
 			manager.hookToPublicEvents();
@@ -78,6 +80,14 @@ namespace CyreZo.Tests
 		public static void SetDevices(string devices)
 		{
 			File.WriteAllText(WmiData, "<WMI>" + devices + "</WMI>");
+		}
+
+		/// <summary>
+		/// Has the device notification DLL report a device: 1 inserted, 0 removed, 2 not installed.
+		/// </summary>
+		public static void Report(int inserted, string deviceName)
+		{
+			File.AppendAllText(DeviceEvents, inserted + " " + deviceName + "\n");
 		}
 	}
 

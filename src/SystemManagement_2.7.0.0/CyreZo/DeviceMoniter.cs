@@ -183,6 +183,13 @@ namespace CyreZo
 		}
 		public void StartRegisterWindowThread()
 		{
+			if(thrdRegisterWindow.ThreadState == ThreadState.Stopped || thrdRegisterWindow.ThreadState == ThreadState.Unstarted)
+			{
+				thrdRegisterWindow = new Thread(new ThreadStart(registerDLLWindow));
+				thrdRegisterWindow.Name = "RegisterWindow";
+				thrdRegisterWindow.Start();
+				bugHandler.Log(LogInfoLevel.Debug,"Starting RegisterWindow Thread!!!","CyreZo");
+			}
 		}
 		public void StopThread()
 		{
