@@ -337,7 +337,9 @@ namespace CyreZo
 		private void onLoadPluginsStarted(int code, string message)
 		{
 			if(LoadPluginsStarted != null)
-				LoadPluginsStarted.BeginInvoke(code, message, null, null);
+				foreach(ActivityOccurredDelegate del in 
+							 LoadPluginsStarted.GetInvocationList())
+					del.BeginInvoke(code, message, null, null);
 		}
 
 		/// <summary>
@@ -346,7 +348,9 @@ namespace CyreZo
 		private void onLoadPluginsCompleted(int code, string message)
 		{
 			if(LoadPluginsCompleted != null)
-				LoadPluginsCompleted.BeginInvoke(code, message, null, null);
+				foreach(ActivityOccurredDelegate del in 
+							 LoadPluginsCompleted.GetInvocationList())
+					del.BeginInvoke(code, message, null, null);
 		}
 		/// <summary>
 		/// Invokes call back delegates to push AddDeviceCompleted() event.
@@ -354,7 +358,9 @@ namespace CyreZo
 		private void onAddDeviceCompleted(int code, string message)
 		{
 			if(AddDeviceCompleted != null)
-				AddDeviceCompleted.BeginInvoke(code, message, null, null);
+				foreach(ActivityOccurredDelegate del in 
+							 AddDeviceCompleted.GetInvocationList())
+					del.BeginInvoke(code, message, null, null);
 		}
 
 		/// <summary>
@@ -551,7 +557,9 @@ namespace CyreZo
 						{
 							if (networkPlugins.Contains((NetworkType)
 								Enum.Parse(typeof(NetworkType), NetworkTypeStrings[j],
-								true)))
+								true)) && i < networkPlugins[(NetworkType)
+								Enum.Parse(typeof(NetworkType), NetworkTypeStrings[j],
+								true)].Count)
 							{
 							
 								prt = networkPlugins[(NetworkType)Enum.Parse(typeof(NetworkType),

@@ -97,6 +97,7 @@ namespace CyreZo
             }
             catch (Exception eGen)
             {
+                BugsHandler.Instance.Log(eGen, "CyreZo");
             }
 
         }

@@ -177,7 +177,9 @@ namespace System.Management
 
 		public void Start()
 		{
-			if(query == null || thread != null)
+			if(query == null)
+				throw new InvalidOperationException("Invalid query");// as WMI answers a watcher without one
+			if(thread != null)
 				return;
 			string wmiClass = WmiData.ClassOf(query.QueryString);
 			seen = WmiData.Instances(wmiClass).Count;

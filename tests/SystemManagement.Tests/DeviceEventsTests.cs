@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using CyreZo.CommonInterfaces;
 using VendorPlugin;
@@ -43,8 +44,16 @@ namespace CyreZo.Tests
 		public void PluggingInAListedCardAddsItAndLoadPluginsLoadsItsPlugins()
 		{
 			PluginsManager manager = plugIn(Machine.SierraCard, "Sierra Wireless AirCard 3G Modem");
-
-			Assert.True(Machine.Events.WaitFor("AddDeviceCompleted", 40));
+			ActivityOccurredDelegate other = delegate(int code, string message) {};
+			manager.AddDeviceCompleted += other;
+			try
+			{
+				Assert.True(Machine.Events.WaitFor("AddDeviceCompleted", 40));
+			}
+			finally
+			{
+				manager.AddDeviceCompleted -= other;
+			}
 			Assert.True(Machine.Events.WaitFor("AddDeviceStarted Sierra Wireless AirCard 3G Modem", 5));
 			Assert.Equal(PluginsManagerActState.Inactive, manager.State);
 			manager.LoadPlugins();
@@ -103,9 +112,22 @@ namespace CyreZo.Tests
 		}
 
 		[Fact]
+		public void AStoppedMonitorStartsAgain()
+		{
+			PluginsManager manager = Machine.Start("");
+			DeviceMoniter.Instance.StopThread();
+
+			manager.StartDeviceMonitorThread();
+			Machine.Report(2, "Acme EVDO Modem");
+
+			Assert.True(Machine.Events.WaitFor("DeviceNotInstalled Acme EVDO Modem not selected.", 20));
+		}
+
+		[Fact]
 		public void APowerManagementEventReachesTheCallerUntilThePluginsAreUnloaded()
 		{
 			PluginsManager manager = Machine.Start("");
+			Assert.Contains("Invalid query", File.ReadAllText(Machine.Log));// the adapter watchers have none
 			string suspend = "<Win32_PowerManagementEvent EventType=\"4\"/>";
 
 			Machine.SetDevices(suspend);

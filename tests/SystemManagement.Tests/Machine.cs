@@ -41,8 +41,7 @@ namespace CyreZo.Tests
 		}
 
 		/// <summary>
-		/// The manager's events since the last Start. The manager raises some events with
-		/// BeginInvoke on the event itself, which takes one subscriber only: this one.
+		/// The manager's events since the last Start.
 		/// </summary>
 		public static Recorder Events
 		{

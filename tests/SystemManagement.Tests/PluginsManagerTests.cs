@@ -57,8 +57,18 @@ namespace CyreZo.Tests
 		public void LoadPluginsMapsEachDeviceToItsPluginsOnceAndSkipsAnUnsupportedCard()
 		{
 			PluginsManager manager = Machine.Start(Machine.LanAdapter + Machine.DialupModem + Machine.SierraCard + Machine.UnlistedCard);
-
-			manager.LoadPlugins();
+			ActivityOccurredDelegate other = delegate(int code, string message) {};
+			manager.LoadPluginsStarted += other;
+			manager.LoadPluginsCompleted += other;
+			try
+			{
+				manager.LoadPlugins();
+			}
+			finally
+			{
+				manager.LoadPluginsStarted -= other;
+				manager.LoadPluginsCompleted -= other;
+			}
 
 			Assert.True(Machine.Events.WaitFor("LoadPluginsCompleted", 10));
 			Assert.True(Machine.Events.WaitFor("DeviceUnSupported Acme HSPA Modem Not Supported. Please Unplug", 10));

@@ -170,9 +170,12 @@ namespace CyreZo
 		#region p methods
 		public void StartThread()
 		{
-			if(thrdDeviceMoniter.ThreadState == ThreadState.Stopped || thrdDeviceMoniter.ThreadState == ThreadState.Unstarted)
+			if((thrdDeviceMoniter.ThreadState & (ThreadState.Stopped | ThreadState.Aborted)) != 0 || thrdDeviceMoniter.ThreadState == ThreadState.Unstarted)
 			{
 				start();
+				shutdownDevice.Reset();
+				thrdDeviceMoniter = new Thread(new ThreadStart(runDeviceMoniterProcesses));
+				thrdDeviceMoniter.Start();
 				bugHandler.Log(LogInfoLevel.Debug,"Starting Device Monitor Thread!!!","CyreZo");
 			}
 			else if(thrdDeviceMoniter.ThreadState == ThreadState.WaitSleepJoin )
