@@ -170,7 +170,7 @@ namespace CyreZo
 		#region p methods
 		public void StartThread()
 		{
-			if((thrdDeviceMoniter.ThreadState & (ThreadState.Stopped | ThreadState.Aborted)) != 0 || thrdDeviceMoniter.ThreadState == ThreadState.Unstarted)
+			if(!thrdDeviceMoniter.IsAlive)
 			{
 				start();
 				shutdownDevice.Reset();
