@@ -17,7 +17,7 @@ namespace CyreZo
 		private ManualResetEvent shutdownDevice;
 		private bool continueThread;
 		private ArrayList arrlstODVCCollection;
-		private int strEventType ;
+		private int eventType ;
 		private bool unsupported;
 		private bool uninstalledDevAdded;
 		private static DeviceMoniter instance;
@@ -43,7 +43,7 @@ namespace CyreZo
 		{
 			bugHandler = BugsHandler.Instance;
 			devManager = DeviceManager.Instance;
-			strEventType = 10010;
+			eventType = 10010;
 			continueThread = true;
 			unsupported = false;
 			uninstalledDevAdded = false;
@@ -119,12 +119,12 @@ namespace CyreZo
 						if(inserted == 0)
 						{
 							unsupported = PluginsManager.Instance.CheckForUnsupportedCard(strDeviceName,inserted);
-							strEventType = 10009;
+							eventType = 10009;
 						}
 						else if(inserted == 1)
 						{
 							unsupported = PluginsManager.Instance.CheckForUnsupportedCard(strDeviceName,inserted);
-							strEventType = 10008;
+							eventType = 10008;
 						}
 						else if(inserted == 2)
 						{
@@ -134,7 +134,7 @@ namespace CyreZo
 						if(!unsupported)
 						{
 							bugHandler.Log(LogInfoLevel.Debug,"Raising Event for device "+strDeviceName,"CyreZo");
-							SystemMonitor.Instance.RaiseDeviceEvent(strDeviceName,strEventType);
+							SystemMonitor.Instance.RaiseDeviceEvent(strDeviceName,eventType);
 						}
 						else
 						{

@@ -33,7 +33,7 @@ namespace CyreZo
         private bool blnIsTimerRunning = false;
         ManagementObjectCollection moCollection;
         ManagementObjectSearcher moSearcher;
-        int strEventType;
+        int eventType;
         public bool isEventCritical = false;
         bool isCallMade = false;
         public bool isCallOtherThanTimerMade;
@@ -224,7 +224,7 @@ namespace CyreZo
                         if (strDeviceName.Trim() != "")
                         {
                             if (!isCallOtherThanTimerMade)
-                                RaiseDeviceEvent(strDeviceName, strEventType);
+                                RaiseDeviceEvent(strDeviceName, eventType);
                             objTimer.Enabled = false;
                             BugsHandler.Instance.Log(LogInfoLevel.Info, "Device Notification Timer Stopped", "CyreZo");
                         }
@@ -254,9 +254,9 @@ namespace CyreZo
                     IsCallMade = true;
                 }
             }
-            catch (Exception eAnnotate)
+            catch (Exception eArrived)
             {
-                logger.Log(eAnnotate, false);
+                logger.Log(eArrived, false);
             }
             finally
             {
@@ -376,7 +376,7 @@ namespace CyreZo
                         if (count == devManager.Devices.Count + 1)
                         {
                             ret = hw.Name;
-                            strEventType = 10009;
+                            eventType = 10009;
                         }
                     }
                 }
@@ -394,7 +394,7 @@ namespace CyreZo
                         if (count == activeDevicesTemp.Count + 1)
                         {
                             ret = hw.Name;
-                            strEventType = 10008;
+                            eventType = 10008;
                         }
                     }
                 }
