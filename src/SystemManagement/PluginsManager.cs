@@ -387,7 +387,6 @@ namespace CyreZo
 		//To un map plugins when device removed
 		private void onRemoveDeviceStarted(int code, string message)
 		{
-			string strMessage = message;
 			if(RemoveDeviceStarted != null)
 			{
 				foreach(ActivityOccurredDelegate del in 
@@ -413,7 +412,7 @@ namespace CyreZo
 					{
 						foreach(ActivityOccurredDelegate del in 
 							RemoveDeviceCompleted.GetInvocationList())
-							del.BeginInvoke(code, strMessage, null, null);
+							del.BeginInvoke(code, message, null, null);
 
 						//Bug id:1306
 						//Setting systemmonitors devicename to null so that the activity occured event
@@ -651,7 +650,6 @@ namespace CyreZo
 													break;
 												}
 											}
-											RefPlugin = temp.RefToPlugin;
 											networkPlugins.SetActivePlugin(
 												(NetworkType)Enum.Parse(typeof(NetworkType),
 												NetworkTypeStrings[j],

@@ -246,7 +246,7 @@ namespace CyreZo
                 Application.DoEvents();
 
                 //get the event name
-                ManagementBaseObject mgEvent = (ManagementBaseObject)args.NewEvent;
+                ManagementBaseObject mgEvent = args.NewEvent;
 
                 if (!IsCallMade)
                 {
@@ -350,10 +350,9 @@ namespace CyreZo
 
         string GetChangedDeviceName()
         {
-            ArrayList activeDevicesTemp = null;
+            ArrayList activeDevicesTemp;
             lock (devManager.Devices)
             {
-                activeDevicesTemp = new ArrayList();
                 string ret = "";
                 activeDevicesTemp = (ArrayList)devManager.Devices.Clone();
 
