@@ -84,8 +84,10 @@ namespace CyreZo.Tests
 			Assert.Same(manager.NetworkPlugins.GetActivePlugin(NetworkType.GPRS), manager.NetworkPlugins.GetActivePlugin(NetworkType.Bluetooth));
 			Assert.NotSame(manager.NetworkPlugins.GetActivePlugin(NetworkType.GPRS), manager.NetworkPlugins.GetActivePlugin(NetworkType.NDIS));
 
+			Machine.Events.Clear();
 			manager.LoadPlugins();
 
+			Assert.True(Machine.Events.WaitFor("DeviceUnSupported Acme HSPA Modem", 10));// warned again, not left for the next test
 			Assert.Equal(6, manager.NetworkPlugins.Count);
 			Assert.Equal(Sierra, owners(manager, NetworkType.GPRS));
 			Assert.Equal(Lan, owners(manager, NetworkType.NetworkAdapter));
