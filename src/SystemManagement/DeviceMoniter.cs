@@ -101,7 +101,7 @@ namespace CyreZo
 			unsupported = true;
 
 			while(true != shutdownDevice.WaitOne(5000,false))
-				while(this.continueThread)
+				while(this.continueThread && !shutdownDevice.WaitOne(0,false))
 				{
 					strDeviceName="";
 					inserted = -1;

@@ -115,7 +115,14 @@ namespace CyreZo.Tests
 		public void AStoppedMonitorStartsAgain()
 		{
 			PluginsManager manager = Machine.Start("");
+			manager.StartDeviceMonitorThread();
+			int logged = File.ReadAllText(Machine.Log).Length;
+			Machine.Report(1, "Acme HSPA Modem");
+			for(int i = 0; i < 400 && File.ReadAllText(Machine.Log).IndexOf("Changed Device Name!! Acme HSPA Modem", logged) < 0; i++)
+				Thread.Sleep(100);
+			Thread.Sleep(6000);// stopped while it waits 7 s to warn of the unsupported card
 			DeviceMoniter.Instance.StopThread();
+			Assert.Contains("Thread terminated normally", File.ReadAllText(Machine.Log).Substring(logged));
 
 			manager.StartDeviceMonitorThread();
 			Machine.Report(2, "Acme EVDO Modem");
