@@ -207,8 +207,7 @@ namespace CyreZo
         /// <param name="e">ElapsedEventArgs</param>
         private void OnTimedEvent(object sender, ElapsedEventArgs e)
         {
-            iDeviceTimerCount++;
-            if (iDeviceTimerCount >= 5)
+            if (Interlocked.Increment(ref iDeviceTimerCount) >= 5)
             {
                 iDeviceTimerCount = 0;
                 objTimer.Enabled = false;
