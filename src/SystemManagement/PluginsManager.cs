@@ -230,7 +230,7 @@ namespace CyreZo
 				Monitor.Enter(this);
 				bugHandler.Log(LogInfoLevel.NORMAL, "Internal Device Add :" + message, "CyreZo");
 				
-				actState = PluginsManagerActState.DeviceInstallCompleted;
+				actState = PluginsManagerActState.DeviceInstallStarted;
 				onAddDeviceStarted(code, message);
 				
 				devManager.ProcessDeviceAdd();

@@ -43,18 +43,23 @@ namespace CyreZo.Tests
 		[Fact]
 		public void PluggingInAListedCardAddsItAndLoadPluginsLoadsItsPlugins()
 		{
-			PluginsManager manager = plugIn(Machine.SierraCard, "Sierra Wireless AirCard 3G Modem");
+			PluginsManager manager = PluginsManager.Instance;
 			ActivityOccurredDelegate other = delegate(int code, string message) {};
-			manager.AddDeviceCompleted += other;
 			try
 			{
-				Assert.True(Machine.Events.WaitFor("AddDeviceCompleted", 40));
+				lock(DeviceManager.Instance)// holds the add in DeviceManager.ProcessDeviceAdd
+				{
+					plugIn(Machine.SierraCard, "Sierra Wireless AirCard 3G Modem");
+					manager.AddDeviceCompleted += other;
+					Assert.True(Machine.Events.WaitFor("AddDeviceStarted Sierra Wireless AirCard 3G Modem", 40));
+					Assert.Equal(PluginsManagerActState.DeviceInstallStarted, manager.State);
+				}
+				Assert.True(Machine.Events.WaitFor("AddDeviceCompleted", 10));
 			}
 			finally
 			{
 				manager.AddDeviceCompleted -= other;
 			}
-			Assert.True(Machine.Events.WaitFor("AddDeviceStarted Sierra Wireless AirCard 3G Modem", 5));
 			Assert.Equal(PluginsManagerActState.Inactive, manager.State);
 			manager.LoadPlugins();
 			Assert.Equal("Sierra Wireless AirCard 3G Modem", manager.NetworkPlugins.GetActivePlugin(NetworkType.GPRS).SelectedDevice.Name);

@@ -10,7 +10,7 @@ namespace CyreZo.CommonInterfaces
 		Inactive,
 		DetectingDevices,
 		LoadingMappings,
-		DeviceInstallCompleted,
+		DeviceInstallStarted,
 		DeviceRemoveStarted,
 		ReleasingAll
 	}
