@@ -469,9 +469,10 @@ namespace CyreZo
 			lock(devManager.Devices)
 			{
 				devName= deviceName.Split(new char[]{' '});
-				if(devManager.Devices.Count == 0)
+				if(devManager.Devices.Count == 0 && this.sysMonitor.OldDeviceCollection != null)
 					devManager.Devices = this.sysMonitor.OldDeviceCollection;
 				this.UnsupportedCardCallMade = false;//Bug 851
+				this.isUnsupportedDeviceRemoved = false;
 
 				for(i = 0; i < devManager.Devices.Count; i++)
 				{
@@ -504,7 +505,7 @@ namespace CyreZo
 			lock(devManager.Devices)
 			{
 				devName= deviceName.Split(new char[]{' '});
-				if(devManager.Devices.Count == 0)
+				if(devManager.Devices.Count == 0 && this.sysMonitor.OldDeviceCollection != null)
 					devManager.Devices = this.sysMonitor.OldDeviceCollection;
 
 				this.UnsupportedCardCallMade = false;
@@ -515,7 +516,7 @@ namespace CyreZo
 					
 					if(devName!= null && objHardwareDevice.Name.IndexOf(devName[0])>=0)
 					{
-						devManager.Devices.RemoveAt(i);
+						devManager.Devices.RemoveAt(i--);
 						deviceName = objHardwareDevice.Name;
 	 					if (!this.CheckForUnsupportedCardRemoval(deviceName))
 						{
@@ -806,7 +807,7 @@ namespace CyreZo
 			}
 			catch(Exception e)
 			{
-
+				BugsHandler.Instance.Log(e,"CyreZo");
 			}
 		}
 

@@ -14,7 +14,6 @@ namespace CyreZo.Tests
 	/// </summary>
 	public class DeviceEventsTests
 	{
-		private const string Sierra580 = "<Win32_POTSModem Name=\"Sierra Wireless AirCard 580 Modem\" Description=\"Sierra Wireless AirCard 580 Modem\" DeviceType=\"PCMCIA Modem\"/>";
 		private const string ConfigurationChange = "<Win32_SystemConfigurationChangeEvent/>";
 
 		/// <summary>
@@ -87,9 +86,24 @@ namespace CyreZo.Tests
 		}
 
 		[Fact]
+		public void ARemovalAfterThatOfAnUnsupportedDeviceCompletes()
+		{
+			PluginsManager manager = Machine.Start(Machine.LanAdapter + Machine.DialupModem);
+			manager.LoadPlugins();
+			manager.UnloadPlugins(NetworkType.LAN, "Realtek RTL8139 Family PCI Fast Ethernet NIC");
+			Assert.True(Machine.Events.WaitFor("DeviceUnSupportedRemoved", 10));
+			manager.hookToPublicEvents();
+
+			// as the monitor does for a listed card that the device list lacks; holds 11 s
+			SystemMonitor.Instance.RaiseDeviceEvent("Sierra Wireless AirCard 3G Modem", 10009);
+
+			Assert.True(Machine.Events.WaitFor("RemoveDeviceCompleted", 10));
+		}
+
+		[Fact]
 		public void AfterADeviceTheMonitorWaitsForWmiToAnnounceTheNextChange()
 		{
-			PluginsManager manager = Machine.Start(Sierra580 + Machine.SierraCard);
+			PluginsManager manager = Machine.Start(Machine.Sierra580 + Machine.SierraCard);
 			manager.LoadPlugins();
 			manager.StartDeviceMonitorThread();
 			Machine.SetDevices(Machine.SierraCard);

@@ -18,6 +18,7 @@ namespace CyreZo.Tests
 		public const string LanAdapter = "<Win32_NetworkAdapter Name=\"Realtek RTL8139 Family PCI Fast Ethernet NIC\" Description=\"Realtek RTL8139 Family PCI Fast Ethernet NIC\" MACAddress=\"00:0C:29:3E:5A:71\"/>";
 		public const string WirelessAdapter = "<Win32_NetworkAdapter Name=\"Intel(R) PRO/Wireless 2200BG Network Connection\" Description=\"Intel(R) PRO/Wireless 2200BG Network Connection\"/>";
 		public const string DialupModem = "<Win32_POTSModem Name=\"Standard 56000 bps Modem\" Description=\"Standard 56000 bps Modem\" DeviceType=\"Internal Modem\"/>";
+		public const string Sierra580 = "<Win32_POTSModem Name=\"Sierra Wireless AirCard 580 Modem\" Description=\"Sierra Wireless AirCard 580 Modem\" DeviceType=\"PCMCIA Modem\"/>";
 		public const string SierraCard = "<Win32_POTSModem Name=\"Sierra Wireless AirCard 3G Modem\" Description=\"Sierra Wireless AirCard 3G Modem\" DeviceType=\"PCMCIA Modem\"/>";
 		public const string UnlistedCard = "<Win32_POTSModem Name=\"Acme HSPA Modem\" Description=\"Acme HSPA Modem\" DeviceType=\"PCMCIA Modem\"/>";
 

@@ -163,6 +163,21 @@ namespace CyreZo.Tests
 			Assert.True(Machine.Events.WaitFor("DeviceUnSupportedRemoved " + Lan + " Un Plugged.", 10));
 			Assert.Equal(Lan, owners(manager, NetworkType.LAN));
 			Assert.Empty(DeviceManager.Instance.Devices);
+
+			manager.UnloadPlugins(NetworkType.LAN, Lan);// none left to remove
+			Assert.Empty(DeviceManager.Instance.Devices);
+		}
+
+		[Fact]
+		public void UnloadPluginsOfADeviceRemovesEachDeviceThatTheFirstWordOfItsNameMatches()
+		{
+			PluginsManager manager = Machine.Start(Machine.Sierra580 + Machine.SierraCard);
+			manager.LoadPlugins();
+
+			manager.UnloadPlugins(NetworkType.GPRS, "Sierra Wireless AirCard 580 Modem");
+
+			Assert.True(Machine.Events.WaitFor("PluginsRemoved", 10));
+			Assert.Empty(DeviceManager.Instance.Devices);
 		}
 
 		[Fact]
