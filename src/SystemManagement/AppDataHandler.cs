@@ -77,10 +77,12 @@ namespace CyreZo
 					XmlDocument document = new XmlDocument();
 					document.XmlResolver = null;
 					document.Load(path);
-					details.Edition = (ZMEdition)Enum.Parse(typeof(ZMEdition),
-						document.DocumentElement.GetAttribute("Edition"));
-					details.OEMFlag = (OEMCard)Enum.Parse(typeof(OEMCard),
-						document.DocumentElement.GetAttribute("OEMFlag"));
+					if(document.DocumentElement.HasAttribute("Edition"))
+						details.Edition = (ZMEdition)Enum.Parse(typeof(ZMEdition),
+							document.DocumentElement.GetAttribute("Edition"));
+					if(document.DocumentElement.HasAttribute("OEMFlag"))
+						details.OEMFlag = (OEMCard)Enum.Parse(typeof(OEMCard),
+							document.DocumentElement.GetAttribute("OEMFlag"));
 				}
 				return details;
 			}

@@ -1198,6 +1198,8 @@ namespace CyreZo
 			}
 			catch(Exception e)
 			{
+				BugsHandler.Instance.Log(e,"CyreZo");
+				isUnsupported = true;
 			}
 
 			return isUnsupported;
@@ -1264,6 +1266,8 @@ namespace CyreZo
 			}
 			catch(Exception e)
 			{
+				BugsHandler.Instance.Log(e,"CyreZo");
+				isUnsupported = true;
 			}
 
 			return isUnsupported;
@@ -1377,6 +1381,7 @@ namespace CyreZo
 			}
 			catch(Exception e)
 			{
+				BugsHandler.Instance.Log(e,"CyreZo");
 			}
 			return this.isUnsupportedDeviceRemoved;
 		}

@@ -27,6 +27,7 @@ namespace CyreZo.Tests
 
 		[Theory]
 		[InlineData(null, 23)]
+		[InlineData("<AppData Edition=\"Space\"/>", 23)]
 		[InlineData("<AppData Edition=\"Space\" OEMFlag=\"None\"/>", 23)]
 		[InlineData("<AppData Edition=\"Space\" OEMFlag=\"TreoBlazer\"/>", 25)]
 		public void CreateDefaultPluginsMapWritesTheMapWithTreoEntriesOnlyForSpaceWithTreoBlazer(string appData, int entries)
@@ -178,6 +179,28 @@ namespace CyreZo.Tests
 
 			Assert.True(Machine.Events.WaitFor("PluginsRemoved", 10));
 			Assert.Empty(DeviceManager.Instance.Devices);
+		}
+
+		[Fact]
+		public void WithoutItsSupportListACardIsUnsupported()
+		{
+			PluginsManager manager = Machine.Start(Machine.LanAdapter + Machine.SierraCard);
+			string list = Path.Combine(Application.StartupPath, "supportDriver.xml");
+			int logged = File.ReadAllText(Machine.Log).Length;
+			File.Move(list, list + ".away");
+			try
+			{
+				Assert.True(manager.CheckForUnsupportedCard(Sierra, 1));
+				manager.LoadPlugins();
+			}
+			finally
+			{
+				File.Move(list + ".away", list);
+			}
+
+			Assert.False(manager.NetworkPlugins.Contains(NetworkType.GPRS));
+			Assert.Equal(Lan, owners(manager, NetworkType.LAN));
+			Assert.Contains("supportDriver.xml", File.ReadAllText(Machine.Log).Substring(logged));
 		}
 
 		[Fact]
